@@ -3475,6 +3475,19 @@ public sealed partial class AnnHnswIndex
             }
         }
 
+        private static void AttachReverse(
+            AnnHnswIndex index,
+            int nodeIndex,
+            List<int> selected,
+            int level,
+            SearchScratch scratch)
+        {
+            foreach (int neighbor in selected)
+            {
+                AttachOneReverse(index, nodeIndex, neighbor, level, ReverseCapacity(index, neighbor, level), scratch);
+            }
+        }
+
         private static int ReverseCapacity(AnnHnswIndex index, int neighbor, int level)
         {
             // Nodes at level 2 or above keep more layer-0 reverse edges. With M = 16 that is 128
