@@ -2511,10 +2511,7 @@ public sealed partial class AnnHnswIndex
 
     private bool IsDiverse(SearchScratch scratch, List<int> selected, int nodeIndex, float distanceToQuery)
     {
-        float[] embeddings = scratch.Embeddings;
-        int stride = scratch.Stride;
-        Node[] nodes = scratch.Nodes;
-        ReadOnlySpan<float> candidate = embeddings.AsSpan(nodes[nodeIndex].EmbeddingOffset, stride);
+        ReadOnlySpan<float> candidate = ScratchRow(scratch, nodeIndex);
         if (_metric == AnnMetric.Cosine && selected.Count >= 2)
         {
             return IsDiverseCosinePaired(scratch, selected, candidate, distanceToQuery);
@@ -2524,7 +2521,7 @@ public sealed partial class AnnHnswIndex
         {
             // A candidate is rejected if it lies closer to an already chosen neighbor than to the
             // base node. This spreads links in different directions.
-            if (Distance(candidate, embeddings.AsSpan(nodes[chosen].EmbeddingOffset, stride)) < distanceToQuery)
+            if (Distance(candidate, ScratchRow(scratch, chosen)) < distanceToQuery)
             {
                 return false;
             }
@@ -2683,7 +2680,7 @@ public sealed partial class AnnHnswIndex
         SelectNeighbors(
             scratch.Scored,
             mMax,
-            scratch.Embeddings.AsSpan(node.EmbeddingOffset, scratch.Stride),
+            EmbeddingOf(node),
             level,
             _parameters.ExtendPrune,
             newestOnly: true,
@@ -2695,10 +2692,7 @@ public sealed partial class AnnHnswIndex
     {
         List<(int Index, float Distance)> scored = scratch.Scored;
         scored.Clear();
-        float[] embeddings = scratch.Embeddings;
-        int dim = scratch.Stride;
-        ReadOnlySpan<float> stored = embeddings.AsSpan(node.EmbeddingOffset, dim);
-        Node[] nodes = scratch.Nodes;
+        ReadOnlySpan<float> stored = EmbeddingOf(node);
         foreach (int nb in neighbors)
         {
             if (!IsAlive(nb, scratch))
@@ -2706,7 +2700,7 @@ public sealed partial class AnnHnswIndex
                 continue;
             }
 
-            scored.Add((nb, Distance(stored, embeddings.AsSpan(nodes[nb].EmbeddingOffset, dim))));
+            scored.Add((nb, Distance(stored, ScratchRow(scratch, nb))));
         }
     }
 
@@ -2799,7 +2793,7 @@ public sealed partial class AnnHnswIndex
         SelectNeighbors(
             scratch.Scored,
             mMax,
-            scratch.Embeddings.AsSpan(node.EmbeddingOffset, scratch.Stride),
+            EmbeddingOf(node),
             level,
             _parameters.ExtendPrune,
             newestOnly: true,
