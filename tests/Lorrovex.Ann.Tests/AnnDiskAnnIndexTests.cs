@@ -1,6 +1,3 @@
-using System.Collections.Immutable;
-using Robotico.Result;
-
 namespace Lorrovex.Ann.Tests;
 
 public class AnnDiskAnnIndexTests
@@ -10,9 +7,6 @@ public class AnnDiskAnnIndexTests
     private static readonly List<AnnExactCandidate> Postings = TestData.Postings(Slab, Dimensions);
 
     private static float[] Query(int seed) => TestData.Row(TestData.Slab(1, Dimensions, seed), 0, Dimensions);
-
-    private static ulong[] Ids(Result<ImmutableArray<AnnExactHit>> result) =>
-        TestData.Ok(result).Select(hit => hit.Id).ToArray();
 
     private static AnnDiskAnnIndex Build(IAnnEmbeddingSource? source = null)
     {
@@ -26,7 +20,7 @@ public class AnnDiskAnnIndexTests
     {
         var index = Build();
         for (var q = 0; q < 5; q++)
-            Assert.Equal(TestData.ExactIds(Query(400 + q), Postings, AnnMetric.L2, 5), Ids(index.TrySearch(Query(400 + q), 5)));
+            Assert.Equal(TestData.ExactIds(Query(400 + q), Postings, AnnMetric.L2, 5), TestData.Ids(index.TrySearch(Query(400 + q), 5)));
     }
 
     [Fact]
@@ -36,7 +30,7 @@ public class AnnDiskAnnIndexTests
         var allowed = new HashSet<ulong> { 5, 50, 77, 101 };
         var expected = TestData.ExactIds(Query(410), Postings.Where(p => allowed.Contains(p.Id)).ToList(), AnnMetric.L2, 3);
 
-        Assert.Equal(expected, Ids(index.TrySearch(Query(410), 3, beamWidth: 8, allowIds: allowed)));
+        Assert.Equal(expected, TestData.Ids(index.TrySearch(Query(410), 3, beamWidth: 8, allowIds: allowed)));
         Assert.Equal(AnnErrorCodes.Parameters, TestData.Code(index.TrySearch(Query(410), 3, beamWidth: 0)));
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TrySearch(Query(410), 0)));
         Assert.Equal(AnnErrorCodes.Dimension, TestData.Code(index.TrySearch([1f], 1)));
@@ -48,7 +42,7 @@ public class AnnDiskAnnIndexTests
         var index = Build();
         var inserted = Query(420);
         TestData.Ok(index.TryInsert(999, inserted));
-        Assert.Equal(999UL, Ids(index.TrySearch(inserted, 1))[0]);
+        Assert.Equal(999UL, TestData.Ids(index.TrySearch(inserted, 1))[0]);
         Assert.Equal(AnnErrorCodes.Dimension, TestData.Code(index.TryInsert(1000, [1f])));
 
         // The first posting is the entry point.
@@ -57,8 +51,8 @@ public class AnnDiskAnnIndexTests
         Assert.True(index.TryRemove(999));
         var alive = Postings.Skip(1).ToList();
         var query = TestData.Row(Slab, 0, Dimensions);
-        Assert.Equal(TestData.ExactIds(query, alive, AnnMetric.L2, 5), Ids(index.TrySearch(query, 5)));
-        Assert.Equal(TestData.ExactIds(inserted, alive, AnnMetric.L2, 1), Ids(index.TrySearch(inserted, 1)));
+        Assert.Equal(TestData.ExactIds(query, alive, AnnMetric.L2, 5), TestData.Ids(index.TrySearch(query, 5)));
+        Assert.Equal(TestData.ExactIds(inserted, alive, AnnMetric.L2, 1), TestData.Ids(index.TrySearch(inserted, 1)));
     }
 
     [Fact]
@@ -73,7 +67,7 @@ public class AnnDiskAnnIndexTests
         {
             Assert.False(index.VectorsResident);
             Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TrySearch(Query(430), 3)));
-            Assert.Equal(TestData.ExactIds(Query(430), Postings, AnnMetric.L2, 3), Ids(index.TrySearch(Query(430), 3, source)));
+            Assert.Equal(TestData.ExactIds(Query(430), Postings, AnnMetric.L2, 3), TestData.Ids(index.TrySearch(Query(430), 3, source)));
         }
     }
 
@@ -86,7 +80,7 @@ public class AnnDiskAnnIndexTests
 
         TestData.Ok(index.TryInsert(999, Dimensions, source));
 
-        Assert.Equal(999UL, Ids(index.TrySearch(extra.DenseSpan, 1, source))[0]);
+        Assert.Equal(999UL, TestData.Ids(index.TrySearch(extra.DenseSpan, 1, source))[0]);
         Assert.Equal(AnnErrorCodes.Dimension, TestData.Code(index.TryInsert(1000, Dimensions + 1, source)));
     }
 
@@ -98,12 +92,12 @@ public class AnnDiskAnnIndexTests
 
         var imported = new AnnDiskAnnIndex(AnnMetric.L2, AnnDiskAnnParameters.Default);
         TestData.Ok(imported.TryImportGraph(blob, Postings));
-        Assert.Equal(Ids(index.TrySearch(Query(450), 5)), Ids(imported.TrySearch(Query(450), 5)));
+        Assert.Equal(TestData.Ids(index.TrySearch(Query(450), 5)), TestData.Ids(imported.TrySearch(Query(450), 5)));
 
         var query = TestData.Row(Slab, 60, Dimensions);
         var partial = new AnnDiskAnnIndex(AnnMetric.L2, AnnDiskAnnParameters.Default);
         TestData.Ok(partial.TryImportGraph(blob, Postings.Where(p => p.Id != 61).ToList()));
-        var hits = Ids(partial.TrySearch(query, 5));
+        var hits = TestData.Ids(partial.TrySearch(query, 5));
         Assert.Equal(5, hits.Length);
         Assert.DoesNotContain(61UL, hits);
     }

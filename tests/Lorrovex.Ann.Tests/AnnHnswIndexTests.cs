@@ -33,9 +33,7 @@ public class AnnHnswIndexTests
     {
         const int dim = 32;
         var slab = TestData.Slab(5000, dim, seed: 2);
-        var postings = new List<AnnExactCandidate>();
-        for (var i = 0; i < 500; i++)
-            postings.Add(new AnnExactCandidate((ulong)i + 1, slab, i * dim, dim));
+        var postings = TestData.SlabWindows(slab, 500, dim);
 
         fixed (float* mapped = slab)
         {
@@ -193,12 +191,9 @@ public class AnnHnswIndexTests
 
     private static AnnHnswIndex HostSlabIndex(float[] slab, int rows)
     {
-        var postings = new List<AnnExactCandidate>();
-        for (var i = 0; i < rows; i++)
-            postings.Add(new AnnExactCandidate((ulong)i + 1, slab, i * Dimensions, Dimensions));
         var index = new AnnHnswIndex(AnnMetric.InnerProduct, AnnHnswParameters.Default);
         index.AttachExternalEmbeddings(slab, Dimensions);
-        TestData.Ok(index.TryBuild(postings));
+        TestData.Ok(index.TryBuild(TestData.SlabWindows(slab, rows, Dimensions)));
         return index;
     }
 }

@@ -16,8 +16,7 @@ public class AnnIvfIndexTests
         return index;
     }
 
-    private static ulong[] Ids(AnnIvfIndex index, float[] query, int k) =>
-        TestData.Ok(index.TrySearch(query, k)).Select(hit => hit.Id).ToArray();
+    private static ulong[] Ids(AnnIvfIndex index, float[] query, int k) => TestData.Ids(index.TrySearch(query, k));
 
     [Fact]
     public void TryBuild_ThenTrySearch_ProbesOnlyTheNearestLists()

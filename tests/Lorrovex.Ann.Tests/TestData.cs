@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
@@ -26,8 +27,19 @@ internal static class TestData
         return postings;
     }
 
+    /// <summary>Postings with ids 1..rows that window the first rows of a shared slab.</summary>
+    public static List<AnnExactCandidate> SlabWindows(float[] slab, int rows, int dimensions)
+    {
+        var postings = new List<AnnExactCandidate>();
+        for (var i = 0; i < rows; i++)
+            postings.Add(new AnnExactCandidate((ulong)i + 1, slab, i * dimensions, dimensions));
+        return postings;
+    }
+
     public static ulong[] ExactIds(float[] query, IReadOnlyList<AnnExactCandidate> postings, AnnMetric metric, int k) =>
-        Ok(AnnExactKnn.TrySearch(query, postings, metric, k)).Select(hit => hit.Id).ToArray();
+        Ids(AnnExactKnn.TrySearch(query, postings, metric, k));
+
+    public static ulong[] Ids(Result<ImmutableArray<AnnExactHit>> result) => Ok(result).Select(hit => hit.Id).ToArray();
 
     public static T Ok<T>(Result<T> result)
     {
