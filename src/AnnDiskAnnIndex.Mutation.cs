@@ -50,16 +50,29 @@ public sealed partial class AnnDiskAnnIndex
         var existing = IndexOf(id);
         if (existing >= 0)
         {
+            var (embedding, deleted, entryPoint) = (_nodes[existing].Embedding, _nodes[existing].IsDeleted, _entryPoint);
             _nodes[existing].Embedding = null;
             _nodes[existing].IsDeleted = false;
             if (_entryPoint < 0) _entryPoint = existing;
-            return LinkNode(existing, source);
+            var relinked = LinkNode(existing, source);
+            // A vector the source cannot supply leaves the node as it was.
+            if (relinked.IsError(out _))
+                (_nodes[existing].Embedding, _nodes[existing].IsDeleted, _entryPoint) = (embedding, deleted, entryPoint);
+            return relinked;
         }
 
         _nodes.Add(new Node(id, null));
         var index = _nodes.Count - 1;
         if (_entryPoint < 0) _entryPoint = index;
-        return LinkNode(index, source);
+        var linked = LinkNode(index, source);
+        // A vector the source cannot supply fails before any edge points at the new node, so it
+        // is dropped again.
+        if (linked.IsError(out _))
+        {
+            _nodes.RemoveAt(index);
+            if (_entryPoint == index) _entryPoint = -1;
+        }
+        return linked;
     }
 
     /// <summary>Removes a posting from search by marking it deleted; does not require a full rebuild.</summary>

@@ -53,7 +53,11 @@ public sealed partial class AnnDiskAnnIndex
         for (var i = 0; i < nodeCount; i++)
         {
             var read = TryReadGraphNode(blob, ref offset, embeddings);
-            if (read.IsError(out var readError)) return Robotico.Result.Result.Error(readError!);
+            if (read.IsError(out var readError))
+            {
+                Clear();
+                return Robotico.Result.Result.Error(readError!);
+            }
         }
 
         // Neighbour indices can only be checked once every node is read, since edges may point

@@ -113,6 +113,7 @@ public class AnnDiskAnnIndexTests
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(badMagic, Postings)));
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(blob.AsSpan(0, 10), Postings)));
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(blob.AsSpan(0, blob.Length - 2), Postings)));
+        Assert.Equal(0, index.Count);
 
         var badNeighbor = (byte[])blob.Clone();
         // The first node's first neighbor index sits after the 20-byte header, id, flag and degree.
