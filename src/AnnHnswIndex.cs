@@ -218,6 +218,11 @@ public sealed partial class AnnHnswIndex
             return Result.Error(AnnErrors.Dimension($"HNSW embedding length {dense.Length} != index dimensions {_dimensions}."));
         }
 
+        if (_externalEmbeddings)
+        {
+            return Result.Error(AnnErrors.Argument("TryInsert cannot store vectors in an attached slab. Hint: intern the vector in the host slab and use TryInsertAtOffset."));
+        }
+
         TryRemove(id);
         return InsertPrepared(CreateNode(id, StoreNormalized(dense)));
     }
@@ -346,7 +351,9 @@ public sealed partial class AnnHnswIndex
         }
         if (ShouldPrepareQuant(dim))
         {
-            EnsureQuantCapacity(postings.Count, dim);
+            // An external slab's offsets may lie past postings.Count rows, so the quantized slab
+            // covers the whole host slab here and never grows inside the parallel loop below.
+            EnsureQuantCapacity(_externalEmbeddings ? Math.Max(postings.Count, _embeddings.Length / dim + 1) : postings.Count, dim);
         }
 
         Node[] prepared = new Node[postings.Count];
@@ -639,8 +646,9 @@ public sealed partial class AnnHnswIndex
         // Layer 0 allows twice as many links as the upper levels.
         int mMax = level == 0 ? _parameters.M * 2 : _parameters.M;
         SelectNeighbors(nearest, mMax, stored, level, _parameters.ExtendCandidates, false, scratch, scratch.LevelSelected[level]);
-        // The closest hit at this level becomes the entry for the level below.
-        return nearest.Count > 0 ? nearest[0].Index : current;
+        // The closest hit at this level becomes the entry for the level below. With extension the
+        // drained list stays farthest-first, so the closest is looked up rather than taken first.
+        return nearest.Count > 0 ? nearest.MinBy(candidate => candidate.Distance).Index : current;
     }
 
     private bool ShouldTrainBuildIvf(int seed)
@@ -1189,6 +1197,7 @@ public sealed partial class AnnHnswIndex
             Result read = TryReadGraphNode(blob, ref offset, i);
             if (read.IsError(out var error))
             {
+                Clear();
                 return Result.Error(error);
             }
         }
@@ -3422,11 +3431,15 @@ public sealed partial class AnnHnswIndex
             int top = Math.Min(node.Level, Volatile.Read(ref index._maxLevel));
             AttachReverseEdges(index, nodeIndex, selected, top, scratch);
             // The entry point is raised only after reverse edges are attached, so a search
-            // entering at the new top can already walk down through linked levels.
-            if (node.Level > Volatile.Read(ref index._maxLevel))
+            // entering at the new top can already walk down through linked levels. The check and
+            // the write share the publish lock, so of two taller nodes in one wave the tallest wins.
+            using (index._publish.EnterScope())
             {
-                Volatile.Write(ref index._entryPoint, nodeIndex);
-                Volatile.Write(ref index._maxLevel, node.Level);
+                if (node.Level > Volatile.Read(ref index._maxLevel))
+                {
+                    Volatile.Write(ref index._entryPoint, nodeIndex);
+                    Volatile.Write(ref index._maxLevel, node.Level);
+                }
             }
 
             index.RefreshQuantRow(nodeIndex);

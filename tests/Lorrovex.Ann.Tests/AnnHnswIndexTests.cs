@@ -161,6 +161,7 @@ public class AnnHnswIndexTests
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(badMagic)));
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(blob.AsSpan(0, 20))));
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryImportGraph(blob.AsSpan(0, blob.Length - 4))));
+        Assert.Equal(0, index.Count);
 
         var shortStore = new AnnHnswIndex(AnnMetric.InnerProduct, AnnHnswParameters.Default);
         shortStore.AttachExternalEmbeddings(new float[40 * Dimensions], Dimensions);
@@ -184,9 +185,30 @@ public class AnnHnswIndexTests
 
         Assert.Equal(AnnErrorCodes.Dimension, TestData.Code(index.TryInsertAtOffset(501, 119 * Dimensions + 1)));
         Assert.Equal(AnnErrorCodes.Dimension, TestData.Code(index.TryInsertAtOffset(501, -1)));
+        Assert.Equal(AnnErrorCodes.Argument, TestData.Code(index.TryInsert(502, row)));
         var owned = new AnnHnswIndex(AnnMetric.InnerProduct, AnnHnswParameters.Default);
         Assert.Equal(AnnErrorCodes.Argument, TestData.Code(owned.TryInsertAtOffset(501, 0)));
         Assert.Throws<InvalidOperationException>(() => owned.ReplaceExternalEmbeddings(slab));
+    }
+
+    [Fact]
+    public void HostSlab_ParallelCosineBuildFromRowsPastThePostingCount_FindsEveryRow()
+    {
+        const int dim = 128;
+        for (var seed = 0; seed < 2; seed++)
+        {
+            var slab = TestData.Slab(16000, dim, seed);
+            for (var row = 0; row < 16000; row++)
+                AnnDistance.NormalizeL2InPlace(slab.AsSpan(row * dim, dim));
+            // Every 16th host row: most offsets lie past postings.Count rows.
+            var postings = TestData.SlabWindows(slab, 16000, dim).Where(p => p.Id % 16 == 1).ToList();
+            var index = new AnnHnswIndex(AnnMetric.Cosine, AnnHnswParameters.Default);
+            index.AttachExternalEmbeddings(slab, dim);
+            TestData.Ok(index.TryBuild(postings));
+
+            foreach (var posting in postings.Where(p => p.Id % 160 == 1))
+                Assert.Equal(posting.Id, TestData.Ok(index.TrySearch(posting.Dense, 1))[0].Id);
+        }
     }
 
     private static AnnHnswIndex HostSlabIndex(float[] slab, int rows)
