@@ -59,7 +59,10 @@ public sealed class AnnIvfIndex
         foreach (var posting in postings)
         {
             if (posting.Dimensions != dimensions)
+            {
+                Clear();
                 return Result.Error(AnnErrors.Dimension($"IVF posting {posting.Id} length {posting.Dimensions} ≠ {dimensions}."));
+            }
             _postings.Add(posting);
             _live.Add(true);
         }

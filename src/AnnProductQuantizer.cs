@@ -87,8 +87,9 @@ public sealed class AnnProductQuantizer
         {
             if (candidate.Dense.Length != _dimensions)
             {
-                return Result.Error(
-                    AnnErrors.Dimension($"PQ posting {candidate.Id} length {candidate.Dense.Length} ≠ {_dimensions}."));
+                var mismatch = AnnErrors.Dimension($"PQ posting {candidate.Id} length {candidate.Dense.Length} ≠ {_dimensions}.");
+                Clear();
+                return Result.Error(mismatch);
             }
 
             _postings.Add(new AnnExactCandidate(candidate.Id, (float[])candidate.Dense.Clone()));
