@@ -8,15 +8,15 @@ namespace Lorrovex.Ann;
 /// </summary>
 public static class AnnErrors
 {
-    public static SimpleError Argument(string message) => new(message, "MAN_ARGUMENT");
+    public static SimpleError Argument(string message) => new(message, AnnErrorCodes.Argument);
 
-    public static SimpleError Dimension(string message) => new(message, "MAN_DIMENSION");
+    public static SimpleError Dimension(string message) => new(message, AnnErrorCodes.Dimension);
 
-    public static SimpleError Internal(string message) => new(message, "MAN_INTERNAL");
+    public static SimpleError Internal(string message) => new(message, AnnErrorCodes.Internal);
 
-    public static SimpleError Metric(string message) => new(message, "MAN_METRIC");
+    public static SimpleError Metric(string message) => new(message, AnnErrorCodes.Metric);
 
-    public static SimpleError NotImplemented(string message) => new(message, "MAN_NOT_IMPLEMENTED");
+    public static SimpleError NotImplemented(string message) => new(message, AnnErrorCodes.NotImplemented);
 
-    public static SimpleError Parameters(string message) => new(message, "MAN_PARAMETERS");
+    public static SimpleError Parameters(string message) => new(message, AnnErrorCodes.Parameters);
 }
