@@ -1,4 +1,5 @@
 using System.Buffers;
+using Robotico.Result;
 
 namespace Lorrovex.Ann;
 
@@ -7,73 +8,73 @@ public sealed partial class AnnDiskAnnIndex
     /// <summary>
     /// Builds with vectors kept resident in memory.
     /// </summary>
-    public Robotico.Result.Result TryBuild(IReadOnlyList<AnnExactCandidate> postings)
+    public Result TryBuild(IReadOnlyList<AnnExactCandidate> postings)
         => TryBuild(postings, null);
 
     /// <summary>Builds with α-robust pruned edges. When <paramref name="source"/> is set, vectors stay cold (disk) and are loaded transiently.</summary>
-    public Robotico.Result.Result TryBuild(IReadOnlyList<AnnExactCandidate> postings, IAnnEmbeddingSource? source)
+    public Result TryBuild(IReadOnlyList<AnnExactCandidate> postings, IAnnEmbeddingSource? source)
     {
         ArgumentNullException.ThrowIfNull(postings);
         // A rebuild always starts from an empty index; an empty posting list leaves it empty and
         // succeeds.
         Clear();
-        if (postings.Count == 0) return Robotico.Result.Result.Success();
+        if (postings.Count == 0) return Result.Success();
 
         var seed = source is null ? SeedNodesResident(postings) : SeedNodesExternal(postings);
-        if (seed.IsError(out var seedError)) return Robotico.Result.Result.Error(seedError!);
+        if (seed.IsError(out var seedError)) return Result.Error(seedError!);
 
         // Nodes are linked in list order, so early nodes see few candidates and gain edges mostly
         // through reverse edges added by later ones.
         for (var i = 0; i < _nodes.Count; i++)
         {
             var linked = LinkNode(i, source);
-            if (linked.IsError(out var linkErr)) return Robotico.Result.Result.Error(linkErr!);
+            if (linked.IsError(out var linkErr)) return Result.Error(linkErr!);
         }
 
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    private Robotico.Result.Result SeedNodesResident(IReadOnlyList<AnnExactCandidate> postings)
+    private Result SeedNodesResident(IReadOnlyList<AnnExactCandidate> postings)
     {
         var header = SeedHeaders(postings);
-        if (header.IsError(out var hErr)) return Robotico.Result.Result.Error(hErr!);
+        if (header.IsError(out var hErr)) return Result.Error(hErr!);
         foreach (var candidate in postings)
             _nodes.Add(new Node(candidate.Id, candidate.CopyDense()));
         _entryPoint = 0;
         _vectorsResident = true;
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    private Robotico.Result.Result SeedNodesExternal(IReadOnlyList<AnnExactCandidate> postings)
+    private Result SeedNodesExternal(IReadOnlyList<AnnExactCandidate> postings)
     {
         var header = SeedHeaders(postings);
-        if (header.IsError(out var hErr)) return Robotico.Result.Result.Error(hErr!);
+        if (header.IsError(out var hErr)) return Result.Error(hErr!);
         foreach (var candidate in postings)
             _nodes.Add(new Node(candidate.Id, null));
         _entryPoint = 0;
         _vectorsResident = false;
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    private Robotico.Result.Result SeedHeaders(IReadOnlyList<AnnExactCandidate> postings)
+    private Result SeedHeaders(IReadOnlyList<AnnExactCandidate> postings)
     {
         // The first posting fixes the dimension count; every other posting must match it.
         _dimensions = postings[0].Dimensions;
-        if (_dimensions == 0) return Robotico.Result.Result.Error(AnnErrors.Dimension("DiskANN embedding length must be ≥ 1."));
+        if (_dimensions == 0) return Result.Error(AnnErrors.Dimension("DiskANN embedding length must be ≥ 1."));
         foreach (var candidate in postings)
         {
             if (candidate.Dimensions != _dimensions)
-                return Robotico.Result.Result.Error(AnnErrors.Dimension($"DiskANN posting {candidate.Id} length {candidate.Dimensions} ≠ {_dimensions}."));
+                return Result.Error(AnnErrors.Dimension($"DiskANN posting {candidate.Id} length {candidate.Dimensions} ≠ {_dimensions}."));
         }
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    private Robotico.Result.Result LinkNode(int nodeIndex, IAnnEmbeddingSource? source = null)
+    private Result LinkNode(int nodeIndex, IAnnEmbeddingSource? source = null)
     {
         // Without a resident vector, the node's own vector is rented from the pool and returned in
         // the finally block.
         if (!TryRentSelf(nodeIndex, source, out var self, out var rented))
-            return Robotico.Result.Result.Error(AnnErrors.Internal("DiskANN link requires a resident vector or IAnnEmbeddingSource."));
+            return Result.Error(AnnErrors.Internal("DiskANN link requires a resident vector or IAnnEmbeddingSource."));
 
         try
         {
@@ -85,7 +86,7 @@ public sealed partial class AnnDiskAnnIndex
             _nodes[nodeIndex].Neighbors.AddRange(selected);
             foreach (var neighbor in selected)
                 AddReverseEdge(neighbor, nodeIndex, source);
-            return Robotico.Result.Result.Success();
+            return Result.Success();
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using Robotico.Result;
 
 namespace Lorrovex.Ann;
 
@@ -12,7 +13,7 @@ public sealed partial class AnnDiskAnnIndex
     /// <summary>Graph export format; includes per-node tombstone flags.</summary>
     private static readonly byte[] GraphMagic = "DANNG1\0\0"u8.ToArray();
 
-    public Robotico.Result.Result<byte[]> TryExportGraph()
+    public Result<byte[]> TryExportGraph()
     {
         using var ms = new MemoryStream();
         Span<byte> scratch = stackalloc byte[16];
@@ -28,23 +29,23 @@ public sealed partial class AnnDiskAnnIndex
 
         foreach (var node in _nodes)
             WriteExportedNode(ms, scratch, node);
-        return Robotico.Result.Result.Success<byte[]>(ms.ToArray());
+        return Result.Success<byte[]>(ms.ToArray());
     }
 
-    public Robotico.Result.Result TryImportGraph(ReadOnlySpan<byte> blob, IReadOnlyList<AnnExactCandidate> postings)
+    public Result TryImportGraph(ReadOnlySpan<byte> blob, IReadOnlyList<AnnExactCandidate> postings)
     {
         ArgumentNullException.ThrowIfNull(postings);
         var header = TryReadGraphHeader(blob, out var offset);
-        if (!header.IsSuccess(out var nodeCount, out var headerError)) return Robotico.Result.Result.Error(headerError!);
+        if (!header.IsSuccess(out var nodeCount, out var headerError)) return Result.Error(headerError!);
 
         var embeddings = IndexPostings(postings);
         // Safe to read at offsets 12 and 16 because the header check required at least 20 bytes.
         var dimensions = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(12, 4));
         var entryPoint = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(16, 4));
         if (dimensions < 0)
-            return Robotico.Result.Result.Error(AnnErrors.Argument($"DiskANN graph dimensions {dimensions} is invalid."));
+            return Result.Error(AnnErrors.Argument($"DiskANN graph dimensions {dimensions} is invalid."));
         if (entryPoint < -1 || entryPoint >= nodeCount)
-            return Robotico.Result.Result.Error(AnnErrors.Argument($"DiskANN graph entry point {entryPoint} is out of range."));
+            return Result.Error(AnnErrors.Argument($"DiskANN graph entry point {entryPoint} is out of range."));
         // The index is cleared only after the header checks pass, so a bad header leaves the
         // current state intact.
         Clear();
@@ -56,7 +57,7 @@ public sealed partial class AnnDiskAnnIndex
             if (read.IsError(out var readError))
             {
                 Clear();
-                return Robotico.Result.Result.Error(readError!);
+                return Result.Error(readError!);
             }
         }
 
@@ -65,12 +66,12 @@ public sealed partial class AnnDiskAnnIndex
         if (!NeighborsInRange())
         {
             Clear();
-            return Robotico.Result.Result.Error(AnnErrors.Argument("DiskANN graph neighbor index is out of range."));
+            return Result.Error(AnnErrors.Argument("DiskANN graph neighbor index is out of range."));
         }
 
         // Set even when some nodes were marked deleted for lack of a posting.
         _vectorsResident = true;
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
     private bool NeighborsInRange()
@@ -97,22 +98,22 @@ public sealed partial class AnnDiskAnnIndex
         }
     }
 
-    private Robotico.Result.Result<int> TryReadGraphHeader(ReadOnlySpan<byte> blob, out int offset)
+    private Result<int> TryReadGraphHeader(ReadOnlySpan<byte> blob, out int offset)
     {
         offset = GraphMagic.Length;
         if (blob.Length < 20 || !blob[..GraphMagic.Length].SequenceEqual(GraphMagic))
-            return Robotico.Result.Result.Error<int>(AnnErrors.Argument("DiskANN graph magic mismatch. Hint: rebuild the index."));
+            return Result.Error<int>(AnnErrors.Argument("DiskANN graph magic mismatch. Hint: rebuild the index."));
         var count = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(offset, 4));
         offset += 12;
         // Counts above one hundred million are rejected to limit the memory an import can claim.
         return count is < 0 or > 100_000_000
-            ? Robotico.Result.Result.Error<int>(AnnErrors.Argument($"DiskANN graph nodeCount {count} is invalid."))
-            : Robotico.Result.Result.Success<int>(count);
+            ? Result.Error<int>(AnnErrors.Argument($"DiskANN graph nodeCount {count} is invalid."))
+            : Result.Success<int>(count);
     }
 
-    private Robotico.Result.Result TryReadGraphNode(ReadOnlySpan<byte> blob, ref int offset, Dictionary<ulong, float[]> embeddings)
+    private Result TryReadGraphNode(ReadOnlySpan<byte> blob, ref int offset, Dictionary<ulong, float[]> embeddings)
     {
-        if (offset + 8 + 1 + 4 > blob.Length) return Robotico.Result.Result.Error(AnnErrors.Argument("DiskANN graph truncated at node header."));
+        if (offset + 8 + 1 + 4 > blob.Length) return Result.Error(AnnErrors.Argument("DiskANN graph truncated at node header."));
         var id = BinaryPrimitives.ReadUInt64LittleEndian(blob.Slice(offset, 8));
         offset += 8;
         var exportedDeleted = blob[offset] != 0;
@@ -120,25 +121,25 @@ public sealed partial class AnnDiskAnnIndex
         var degree = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(offset, 4));
         offset += 4;
         var neighborsResult = TryReadNeighborList(blob, ref offset, degree);
-        if (!neighborsResult.IsSuccess(out var neighbors, out var neighborError)) return Robotico.Result.Result.Error(neighborError!);
+        if (!neighborsResult.IsSuccess(out var neighbors, out var neighborError)) return Result.Error(neighborError!);
 
         InstallImportedNode(id, exportedDeleted, neighbors!, embeddings);
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    private static Robotico.Result.Result<int[]> TryReadNeighborList(ReadOnlySpan<byte> blob, ref int offset, int count)
+    private static Result<int[]> TryReadNeighborList(ReadOnlySpan<byte> blob, ref int offset, int count)
     {
         // Division avoids overflow: the count is compared to the remaining 4-byte slots, not
         // multiplied by 4.
         if (count < 0 || count > (blob.Length - offset) / 4)
-            return Robotico.Result.Result.Error<int[]>(AnnErrors.Argument("DiskANN graph truncated at neighbors."));
+            return Result.Error<int[]>(AnnErrors.Argument("DiskANN graph truncated at neighbors."));
         var neighbors = new int[count];
         for (var j = 0; j < count; j++)
         {
             neighbors[j] = BinaryPrimitives.ReadInt32LittleEndian(blob.Slice(offset, 4));
             offset += 4;
         }
-        return Robotico.Result.Result.Success<int[]>(neighbors);
+        return Result.Success<int[]>(neighbors);
     }
 
     private void InstallImportedNode(ulong id, bool exportedDeleted, int[] neighbors, Dictionary<ulong, float[]> embeddings)

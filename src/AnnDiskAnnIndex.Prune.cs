@@ -1,3 +1,5 @@
+using System.Buffers;
+
 namespace Lorrovex.Ann;
 
 public sealed partial class AnnDiskAnnIndex
@@ -13,7 +15,7 @@ public sealed partial class AnnDiskAnnIndex
         // For example 10,000 nodes and beam width 50 sample every 100th node, about 100 extra
         // candidates.
         var step = Math.Max(1, _nodes.Count / (_parameters.BeamWidth * 2));
-        var buffer = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
+        var buffer = ArrayPool<float>.Shared.Rent(_dimensions);
         try
         {
             for (var index = 0; index < _nodes.Count; index += step)
@@ -25,14 +27,14 @@ public sealed partial class AnnDiskAnnIndex
                 pool.Add((index, Distance(embedding, buffer.AsSpan(0, _dimensions))));
             }
         }
-        finally { System.Buffers.ArrayPool<float>.Shared.Return(buffer); }
+        finally { ArrayPool<float>.Shared.Return(buffer); }
         return pool;
     }
 
     private List<(int Index, float Distance)> BruteForceCandidates(int nodeIndex, ReadOnlySpan<float> embedding, int limit, IAnnEmbeddingSource? source)
     {
         var all = new List<(int Index, float Distance)>(_nodes.Count);
-        var buffer = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
+        var buffer = ArrayPool<float>.Shared.Rent(_dimensions);
         try
         {
             for (var index = 0; index < _nodes.Count; index++)
@@ -42,7 +44,7 @@ public sealed partial class AnnDiskAnnIndex
                 all.Add((index, Distance(embedding, buffer.AsSpan(0, _dimensions))));
             }
         }
-        finally { System.Buffers.ArrayPool<float>.Shared.Return(buffer); }
+        finally { ArrayPool<float>.Shared.Return(buffer); }
         all.Sort(static (a, b) =>
         {
             var order = a.Distance.CompareTo(b.Distance);
@@ -73,8 +75,8 @@ public sealed partial class AnnDiskAnnIndex
     private bool TryScoreNeighbors(int from, List<int> neighbors, IAnnEmbeddingSource? source, out List<(int Index, float Distance)> scored)
     {
         scored = new List<(int Index, float Distance)>(neighbors.Count);
-        var originBuffer = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
-        var neighborBuffer = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
+        var originBuffer = ArrayPool<float>.Shared.Rent(_dimensions);
+        var neighborBuffer = ArrayPool<float>.Shared.Rent(_dimensions);
         try
         {
             if (!TryCopyNode(from, source, originBuffer.AsSpan(0, _dimensions))) return false;
@@ -87,8 +89,8 @@ public sealed partial class AnnDiskAnnIndex
         }
         finally
         {
-            System.Buffers.ArrayPool<float>.Shared.Return(originBuffer);
-            System.Buffers.ArrayPool<float>.Shared.Return(neighborBuffer);
+            ArrayPool<float>.Shared.Return(originBuffer);
+            ArrayPool<float>.Shared.Return(neighborBuffer);
         }
     }
 
@@ -128,13 +130,13 @@ public sealed partial class AnnDiskAnnIndex
     private bool IsOccluded(int candidate, float distToCandidate, List<int> selected, IAnnEmbeddingSource? source)
     {
         if (selected.Count == 0) return false;
-        var candBuf = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
-        var otherBuf = System.Buffers.ArrayPool<float>.Shared.Rent(_dimensions);
+        var candBuf = ArrayPool<float>.Shared.Rent(_dimensions);
+        var otherBuf = ArrayPool<float>.Shared.Rent(_dimensions);
         try { return IsOccludedCore(candidate, distToCandidate, selected, source, candBuf, otherBuf); }
         finally
         {
-            System.Buffers.ArrayPool<float>.Shared.Return(candBuf);
-            System.Buffers.ArrayPool<float>.Shared.Return(otherBuf);
+            ArrayPool<float>.Shared.Return(candBuf);
+            ArrayPool<float>.Shared.Return(otherBuf);
         }
     }
 
