@@ -864,7 +864,7 @@ public sealed partial class AnnHnswIndex
         double u = (Mix((uint)id ^ (uint)_parameters.M) + 1d) / (uint.MaxValue + 1d);
         // With M = 16 and u = 0.01: -ln(0.01) ≈ 4.6, times 0.36 ≈ 1.66, so the level is 1. The
         // clamp to 16 matches the 17 per-level lists in SearchScratch.
-        return Math.Clamp((int)Math.Floor(-Math.Log(u) * ml), 0, 16);
+        return Math.Clamp((int)Math.Floor(-Math.Log(u) * ml), 0, MaxGraphLevel);
     }
 
 
@@ -3115,7 +3115,7 @@ public sealed partial class AnnHnswIndex
             int[] data = Volatile.Read(ref pack.Data);
             int cap0 = data[0];
             int cap1 = data[1];
-            int count = Volatile.Read(ref data[2 + level]);
+            int count = Volatile.Read(ref data[PackHeader + level]);
             int off = PackedDataOffset(pack.Level, cap0, cap1, level);
             int cap = level == 0 ? cap0 : cap1;
             // Count and array are read separately while another thread may Grow or Assign. An
@@ -3134,7 +3134,7 @@ public sealed partial class AnnHnswIndex
             }
 
             int[] data = Volatile.Read(ref pack.Data);
-            int count = Volatile.Read(ref data[2 + level]);
+            int count = Volatile.Read(ref data[PackHeader + level]);
             // This version skips the capacity checks, relying on the pack not being mutated while
             // a frozen search reads it.
             return data.AsSpan(PackedDataOffset(pack.Level, data[0], data[1], level), count);
@@ -3143,7 +3143,7 @@ public sealed partial class AnnHnswIndex
         internal int CountAt(int level)
         {
             EdgePack? pack = _pack;
-            return pack is not null && (uint)level <= (uint)pack.Level ? pack.Data[2 + level] : 0;
+            return pack is not null && (uint)level <= (uint)pack.Level ? pack.Data[PackHeader + level] : 0;
         }
 
         internal bool HasLevel(int level) => _pack is { } pack && (uint)level <= (uint)pack.Level;
@@ -3168,14 +3168,14 @@ public sealed partial class AnnHnswIndex
             selected.CopyTo(data.AsSpan(DataOffset(pack, level), selected.Length));
             // The slots are written before the count is published with Volatile.Write, so a
             // concurrent reader never sees a count that covers unwritten slots.
-            Volatile.Write(ref data[2 + level], selected.Length);
+            Volatile.Write(ref data[PackHeader + level], selected.Length);
         }
 
         internal bool TryAppend(int level, int id)
         {
             EdgePack pack = _pack!;
             int[] data = pack.Data;
-            int count = data[2 + level];
+            int count = data[PackHeader + level];
             int off = DataOffset(pack, level);
             // Duplicate edges are rejected, so a reverse link never appears twice in one list.
             if (IndexOf(data, off, count, id) >= 0)
@@ -3192,7 +3192,7 @@ public sealed partial class AnnHnswIndex
 
             data[off + count] = id;
             // Same order as Assign: the slot is written first, then the count.
-            Volatile.Write(ref data[2 + level], count + 1);
+            Volatile.Write(ref data[PackHeader + level], count + 1);
             return true;
         }
 
@@ -3200,7 +3200,7 @@ public sealed partial class AnnHnswIndex
         {
             EdgePack pack = _pack!;
             int[] data = pack.Data;
-            int count = data[2 + level];
+            int count = data[PackHeader + level];
             int off = DataOffset(pack, level);
             int idx = IndexOf(data, off, count, id);
             if (idx < 0)
@@ -3213,12 +3213,12 @@ public sealed partial class AnnHnswIndex
                 data.AsSpan(off + idx + 1, count - idx - 1).CopyTo(data.AsSpan(off + idx));
             }
 
-            Volatile.Write(ref data[2 + level], count - 1);
+            Volatile.Write(ref data[PackHeader + level], count - 1);
         }
 
         internal void ClearLevel(int level)
         {
-            Volatile.Write(ref _pack!.Data[2 + level], 0);
+            Volatile.Write(ref _pack!.Data[PackHeader + level], 0);
         }
 
         internal void CopyLevel(int level, Span<int> dest)
@@ -3268,8 +3268,8 @@ public sealed partial class AnnHnswIndex
             data[1] = newCap1;
             for (int l = 0; l <= pack.Level; l++)
             {
-                int count = old[2 + l];
-                data[2 + l] = count;
+                int count = old[PackHeader + l];
+                data[PackHeader + l] = count;
                 old.AsSpan(PackedDataOffset(pack.Level, oldCap0, oldCap1, l), count)
                     .CopyTo(data.AsSpan(PackedDataOffset(pack.Level, newCap0, newCap1, l), count));
             }
@@ -3313,13 +3313,13 @@ public sealed partial class AnnHnswIndex
         /// = 68 words.
         /// </summary>
         internal static int PackedLength(int level, int layer0Cap, int upperCap) =>
-            2 + (level + 1) + layer0Cap + level * upperCap;
+            PackHeader + (level + 1) + layer0Cap + level * upperCap;
 
         /// <summary>
         /// For the same pack, level 0 starts at word 4 and level 1 at word 44.
         /// </summary>
         internal static int PackedDataOffset(int level, int layer0Cap, int upperCap, int at) =>
-            2 + (level + 1) + (at == 0 ? 0 : layer0Cap + (at - 1) * upperCap);
+            PackHeader + (level + 1) + (at == 0 ? 0 : layer0Cap + (at - 1) * upperCap);
     }
 
     private static partial class MaintainOps
@@ -3649,7 +3649,7 @@ public sealed partial class AnnHnswIndex
         {
             // Levels 0 through 16 inclusive, which matches the clamp in SampleLevelFromId and
             // MaxGraphLevel.
-            var selected = new List<int>[17];
+            var selected = new List<int>[MaxGraphLevel + 1];
             for (int level = 0; level < selected.Length; level++)
             {
                 selected[level] = new(ParallelBuildFloor);
