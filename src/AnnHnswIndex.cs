@@ -675,18 +675,18 @@ public sealed partial class AnnHnswIndex
             slab.AsSpan(srcIdx * stride, stride).CopyTo(centroids.AsSpan(c * stride, stride));
         }
 
-        int[] llCounts = new int[nlist];
-        float[] llSums = new float[nlist * stride];
+        int[] listCounts = new int[nlist];
+        float[] listSums = new float[nlist * stride];
         for (int iteration = 0; iteration < IvfTrainIters; iteration++)
         {
-            Array.Clear(llCounts);
-            Array.Clear(llSums);
+            Array.Clear(listCounts);
+            Array.Clear(listSums);
             for (int i = 0; i < seed; i++)
             {
                 ReadOnlySpan<float> vec = slab.AsSpan(i * stride, stride);
                 int best = ClosestIvfList(vec, centroids, nlist, stride);
-                llCounts[best]++;
-                Span<float> sum = llSums.AsSpan(best * stride, stride);
+                listCounts[best]++;
+                Span<float> sum = listSums.AsSpan(best * stride, stride);
                 for (int f = 0; f < stride; f++)
                 {
                     sum[f] += vec[f];
@@ -696,14 +696,14 @@ public sealed partial class AnnHnswIndex
             for (int l = 0; l < nlist; l++)
             {
                 // An empty list keeps its previous centroid.
-                if (llCounts[l] == 0)
+                if (listCounts[l] == 0)
                 {
                     continue;
                 }
 
-                float inv = 1f / llCounts[l];
+                float inv = 1f / listCounts[l];
                 Span<float> dst = centroids.AsSpan(l * stride, stride);
-                ReadOnlySpan<float> sum = llSums.AsSpan(l * stride, stride);
+                ReadOnlySpan<float> sum = listSums.AsSpan(l * stride, stride);
                 for (int f = 0; f < stride; f++)
                 {
                     dst[f] = sum[f] * inv;
@@ -1142,39 +1142,39 @@ public sealed partial class AnnHnswIndex
     {
         using MemoryStream ms = new();
         // One 16-byte buffer is reused for every field written.
-        Span<byte> i32 = stackalloc byte[16];
+        Span<byte> scratch = stackalloc byte[16];
 
         ms.Write(GraphMagic);
-        BinaryPrimitives.WriteInt32LittleEndian(i32[..4], _nodeCount);
-        ms.Write(i32[..4]);
-        BinaryPrimitives.WriteInt32LittleEndian(i32[..4], _dimensions);
-        ms.Write(i32[..4]);
-        BinaryPrimitives.WriteInt32LittleEndian(i32[..4], _embeddingStride);
-        ms.Write(i32[..4]);
-        BinaryPrimitives.WriteInt32LittleEndian(i32[..4], _entryPoint);
-        ms.Write(i32[..4]);
-        BinaryPrimitives.WriteInt32LittleEndian(i32[..4], _maxLevel);
-        ms.Write(i32[..4]);
+        BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], _nodeCount);
+        ms.Write(scratch[..4]);
+        BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], _dimensions);
+        ms.Write(scratch[..4]);
+        BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], _embeddingStride);
+        ms.Write(scratch[..4]);
+        BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], _entryPoint);
+        ms.Write(scratch[..4]);
+        BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], _maxLevel);
+        ms.Write(scratch[..4]);
 
         Node[] nodes = _nodes;
         for (int i = 0; i < _nodeCount; i++)
         {
             Node node = nodes[i];
-            BinaryPrimitives.WriteUInt64LittleEndian(i32[..8], node.Id);
-            ms.Write(i32[..8]);
-            BinaryPrimitives.WriteInt32LittleEndian(i32[..4], node.EmbeddingOffset);
-            ms.Write(i32[..4]);
-            BinaryPrimitives.WriteInt32LittleEndian(i32[..4], node.Level);
-            ms.Write(i32[..4]);
+            BinaryPrimitives.WriteUInt64LittleEndian(scratch[..8], node.Id);
+            ms.Write(scratch[..8]);
+            BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], node.EmbeddingOffset);
+            ms.Write(scratch[..4]);
+            BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], node.Level);
+            ms.Write(scratch[..4]);
             // Deleted nodes are exported too, so node indices in edge lists stay valid on import.
             ms.WriteByte(node.IsDeleted ? (byte)1 : (byte)0);
             int[] edges = node.Pack?.Data ?? [];
-            BinaryPrimitives.WriteInt32LittleEndian(i32[..4], edges.Length);
-            ms.Write(i32[..4]);
+            BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], edges.Length);
+            ms.Write(scratch[..4]);
             foreach (int word in edges)
             {
-                BinaryPrimitives.WriteInt32LittleEndian(i32[..4], word);
-                ms.Write(i32[..4]);
+                BinaryPrimitives.WriteInt32LittleEndian(scratch[..4], word);
+                ms.Write(scratch[..4]);
             }
         }
 
@@ -2431,9 +2431,9 @@ public sealed partial class AnnHnswIndex
     private static int AliveCandidateCount(List<(int Index, float Distance)> nearest, SearchScratch scratch)
     {
         int count = 0;
-        foreach ((int Index, float _) in nearest)
+        foreach ((int index, float _) in nearest)
         {
-            if (IsAlive(Index, scratch))
+            if (IsAlive(index, scratch))
             {
                 count++;
             }
@@ -2444,11 +2444,11 @@ public sealed partial class AnnHnswIndex
 
     private static void TakeAllAlive(List<(int Index, float Distance)> nearest, SearchScratch scratch, List<int> selected)
     {
-        foreach ((int Index, float _) in nearest)
+        foreach ((int index, float _) in nearest)
         {
-            if (IsAlive(Index, scratch))
+            if (IsAlive(index, scratch))
             {
-                selected.Add(Index);
+                selected.Add(index);
             }
         }
     }
@@ -2459,16 +2459,16 @@ public sealed partial class AnnHnswIndex
         SearchScratch scratch,
         List<int> selected)
     {
-        foreach ((int Index, float _) in nearest)
+        foreach ((int index, float _) in nearest)
         {
             if (selected.Count >= reserved)
             {
                 return;
             }
 
-            if (IsAlive(Index, scratch) && !selected.Contains(Index))
+            if (IsAlive(index, scratch) && !selected.Contains(index))
             {
-                selected.Add(Index);
+                selected.Add(index);
             }
         }
     }
@@ -2479,21 +2479,21 @@ public sealed partial class AnnHnswIndex
         SearchScratch scratch,
         List<int> selected)
     {
-        foreach ((int Index, float Distance) in nearest)
+        foreach ((int index, float distance) in nearest)
         {
             if (selected.Count >= mMax)
             {
                 return;
             }
 
-            if (selected.Contains(Index) || !IsAlive(Index, scratch))
+            if (selected.Contains(index) || !IsAlive(index, scratch))
             {
                 continue;
             }
 
-            if (IsDiverse(scratch, selected, Index, Distance))
+            if (IsDiverse(scratch, selected, index, distance))
             {
-                selected.Add(Index);
+                selected.Add(index);
             }
         }
     }
@@ -2504,16 +2504,16 @@ public sealed partial class AnnHnswIndex
         SearchScratch scratch,
         List<int> selected)
     {
-        foreach ((int Index, float _) in nearest)
+        foreach ((int index, float _) in nearest)
         {
             if (selected.Count >= mMax)
             {
                 return;
             }
 
-            if (IsAlive(Index, scratch) && !selected.Contains(Index))
+            if (IsAlive(index, scratch) && !selected.Contains(index))
             {
-                selected.Add(Index);
+                selected.Add(index);
             }
         }
     }
