@@ -334,7 +334,7 @@ public static class AnnDistance
         var sum = 0;
 
         for (var i = 0; i < a.Length; i++)
-            sum += (int)a[i] * b[i];
+            sum += a[i] * b[i];
 
         return sum;
     }

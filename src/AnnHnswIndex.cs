@@ -1396,7 +1396,7 @@ public sealed partial class AnnHnswIndex
             return;
         }
 
-        if ((long)_quantized.Length < (long)_nodeCount * _embeddingStride)
+        if (_quantized.Length < (long)_nodeCount * _embeddingStride)
         {
             QuantizeSlab(_nodeCount);
         }
@@ -2852,7 +2852,7 @@ public sealed partial class AnnHnswIndex
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static unsafe ReadOnlySpan<float> MappedRow(nint slab, int offset, int stride)
     {
-        return new ReadOnlySpan<float>((int*)slab + offset, stride);
+        return new ReadOnlySpan<float>((float*)slab + offset, stride);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
